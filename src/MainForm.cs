@@ -44,10 +44,10 @@ internal sealed class MainForm : Form
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
         BuildLoadingScreen();
-        // Added after the web view so the loading panel sits on top of it in z-order; hiding the
-        // panel later reveals the page.
-        Controls.Add(webView);
+        // Added before the web view so the loading panel sits on top of it in z-order (the first
+        // control is the topmost); hiding the panel later reveals the page.
         Controls.Add(loadingPanel);
+        Controls.Add(webView);
         // Initialisation waits for Shown so the loading screen is painted before the slower
         // browser start-up runs.
         Shown += async (_, _) => await InitialiseAcademyAsync();
@@ -214,11 +214,15 @@ internal sealed class MainForm : Form
 
         try
         {
-            ProcessStartInfo startInfo = new()
-            {
-                FileName = parsed.AbsoluteUri,
-                UseShellExecute = true
-            };
+            // Mono's shell execute never reaches an opener for an address, so off Windows the
+            // system's opener is started by name.
+            ProcessStartInfo startInfo = Environment.OSVersion.Platform == PlatformID.Unix
+                ? new("xdg-open", parsed.AbsoluteUri)
+                : new()
+                {
+                    FileName = parsed.AbsoluteUri,
+                    UseShellExecute = true
+                };
             using Process? process = Process.Start(startInfo);
         }
         catch (Exception)
