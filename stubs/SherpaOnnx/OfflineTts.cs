@@ -11,16 +11,16 @@ public sealed class OfflineTtsVitsModelConfig
     public string Model { get; set; } = "";
     public string Tokens { get; set; } = "";
     public string DataDir { get; set; } = "";
-    public float NoiseScale { get; set; } = 0.667f;
-    public float NoiseScaleW { get; set; } = 0.8f;
-    public float LengthScale { get; set; } = 1f;
+    public float NoiseScale { get; set; }
+    public float NoiseScaleW { get; set; }
+    public float LengthScale { get; set; }
 }
 
 public sealed class OfflineTtsModelConfig
 {
     public OfflineTtsVitsModelConfig Vits { get; } = new();
-    public int NumThreads { get; set; } = 1;
-    public string Provider { get; set; } = "cpu";
+    public int NumThreads { get; set; }
+    public string Provider { get; set; } = "";
     public int Debug { get; set; }
 }
 
@@ -61,7 +61,6 @@ public sealed class OfflineTts : IDisposable
 
     public OfflineTtsGeneratedAudio Generate(string text, float speed, int speakerId)
     {
-        if (handle == IntPtr.Zero) throw new ObjectDisposedException(nameof(OfflineTts));
         IntPtr audio = SherpaOnnxOfflineTtsGenerate(handle, Encoding.UTF8.GetBytes(text + "\0"), speakerId, speed);
         if (audio == IntPtr.Zero)
         {

@@ -43,7 +43,7 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        internal void Show(string text, bool found)
+        internal void Display(string text, bool found)
         {
             page.Text = text;
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(found));
@@ -144,18 +144,19 @@ namespace Microsoft.Web.WebView2.Core
             if (starting.Cancel) return;
             if (!Uri.TryCreate(uri, UriKind.Absolute, out Uri? address))
             {
-                view.Show("", false);
+                view.Display("", false);
                 return;
             }
             Address = address;
             string? file = folders.TryGetValue(address.Host, out string? folder)
                 ? Path.Combine(folder, Uri.UnescapeDataString(address.AbsolutePath).TrimStart('/'))
                 : null;
-            string html = file != null && File.Exists(file) ? File.ReadAllText(file) : "";
+            bool found = file != null && File.Exists(file);
+            string html = found ? File.ReadAllText(file) : "";
             DocumentTitle = WebUtility.HtmlDecode(Regex.Match(html, "<title>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value).Trim();
             DocumentTitleChanged?.Invoke(this, DocumentTitle);
             string text = Regex.Replace(html, @"<(script|style|title)\b.*?</\1>|<[^>]*>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            view.Show(WebUtility.HtmlDecode(Regex.Replace(text, @"\s*\n\s*", Environment.NewLine)).Trim(), html.Length > 0);
+            view.Display(WebUtility.HtmlDecode(Regex.Replace(text, @"\s*\n\s*", Environment.NewLine)).Trim(), found);
         }
     }
 
