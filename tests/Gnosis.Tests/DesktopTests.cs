@@ -97,7 +97,7 @@ public class DesktopTests
             Console.SetOut(TextWriter.Synchronized(page));
             var view = new WebView2();
             await view.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, RenderPackTests.TempDir()));
-            using var voice = new VoiceService(Path.Combine(AppContext.BaseDirectory, "voices"), RenderPackTests.TempDir());
+            using var voice = new VoiceService(RenderPackTests.Voices, RenderPackTests.TempDir());
             using var bridge = new VoiceBridge(view.CoreWebView2, voice);
             // The first message comes from a page on another host.
             view.Source = new Uri("https://elsewhere.example/index.html");

@@ -5,7 +5,7 @@ namespace Gnosis.Tests;
 
 public class RenderPackTests
 {
-    private static readonly string Voices = Path.Combine(AppContext.BaseDirectory, "voices");
+    internal static readonly string Voices = Path.Combine(AppContext.BaseDirectory, "voices");
 
     internal static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gnosis-" + Guid.NewGuid().ToString("N"))).FullName;
 

@@ -4,7 +4,7 @@ namespace Gnosis.Tests;
 
 public class VoiceTests
 {
-    private static readonly string Voices = Path.Combine(AppContext.BaseDirectory, "voices");
+    private static readonly string Voices = RenderPackTests.Voices;
 
     /// <summary>A voices root holding only the named voices, beside the shared espeak-ng-data.</summary>
     private static string VoicesWith(params string[] directories)
