@@ -76,7 +76,8 @@ public class DesktopTests
         // Navigating the academy again in the view announces the voice again.
         Assert.Contains("voice.ready", app.Next());
         Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length >= 2);
-        Assert.Equal(new[] { "https://example.org/outside", "https://example.org/pop-up" }, File.ReadAllLines(opened));
+        // The openers run side by side, so they may write in either order.
+        Assert.Equal(new[] { "https://example.org/outside", "https://example.org/pop-up" }, File.ReadAllLines(opened).OrderBy(line => line));
     }
 
     [Fact]
