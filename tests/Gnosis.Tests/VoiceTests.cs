@@ -137,9 +137,9 @@ public class VoiceTests
         string path = Path.Combine(RenderPackTests.TempDir(), "layout.wav");
         using (var writer = new BinaryWriter(File.Create(path)))
         {
-            writer.Write("RIFF"u8.ToArray());
+            writer.Write("RIFF"u8);
             writer.Write(-1);
-            writer.Write("WAVEfmt "u8.ToArray());
+            writer.Write("WAVEfmt "u8);
             // An extended fmt chunk: two extra bytes to skip.
             writer.Write(18);
             writer.Write(format);
@@ -162,9 +162,9 @@ public class VoiceTests
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var writer = new BinaryWriter(File.Create(path));
-        writer.Write("RIFF"u8.ToArray());
+        writer.Write("RIFF"u8);
         writer.Write(36 + samples.Length * 2);
-        writer.Write("WAVEfmt "u8.ToArray());
+        writer.Write("WAVEfmt "u8);
         writer.Write(16);
         writer.Write((short)1);
         writer.Write((short)1);
@@ -172,7 +172,7 @@ public class VoiceTests
         writer.Write(rate * 2);
         writer.Write((short)2);
         writer.Write((short)16);
-        writer.Write("data"u8.ToArray());
+        writer.Write("data"u8);
         writer.Write(samples.Length * 2);
         foreach (short sample in samples) writer.Write(sample);
     }
