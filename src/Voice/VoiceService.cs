@@ -156,7 +156,7 @@ internal sealed class VoiceService : IDisposable
             // these covers is dropped, and a phrase left empty is refused by ClipAsync.
             if (model is null || !model.IsInstalledIn(voicesRoot))
             {
-                model = VoiceCatalogue.For("en", VoiceRole.Running);
+                model = VoiceCatalogue.For(VoiceCatalogue.FallbackLanguage, VoiceRole.Running);
             }
             if (model is null || !model.IsInstalledIn(voicesRoot))
             {
