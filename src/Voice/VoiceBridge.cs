@@ -68,10 +68,10 @@ internal sealed class VoiceBridge : IDisposable
         try
         {
             // ConfigureAwait(true) returns to the UI thread, where the WebView2 must be called.
-            var url = await voice.ClipAsync(segments, request.Take, lifetime.Token).ConfigureAwait(true);
+            var fileName = await voice.ClipAsync(segments, request.Take, lifetime.Token).ConfigureAwait(true);
             // The service returns a path relative to the clip cache; the virtual host turns it
             // into a URL the page can load.
-            Post(new { kind = "voice.clip", id = request.Id, url = $"https://{ClipHost}/{url}" });
+            Post(new { kind = "voice.clip", id = request.Id, url = $"https://{ClipHost}/{fileName}" });
         }
         catch (OperationCanceledException) { /* bridge closing */ }
         catch (Exception ex)
