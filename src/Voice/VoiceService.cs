@@ -63,7 +63,7 @@ internal sealed class VoiceService : IDisposable
     private readonly SemaphoreSlim gate = new(1, 1);
 
     /// <summary>Creates the service for the given root directories</summary>
-    /// <param name="voicesRoot">Where the .pack.gnosis voice packs are installed</param>
+    /// <param name="voicesRoot">Where the Piper voices are installed, one folder each</param>
     /// <param name="cacheRoot">Where synthesised words are kept</param>
     internal VoiceService(string voicesRoot, string cacheRoot)
     {
