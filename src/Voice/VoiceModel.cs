@@ -36,7 +36,7 @@ internal static class VoiceCatalogue
 {
     internal const string FallbackLanguage = "en";
 
-    internal static VoiceModel? For(string languageTag, VoiceRole role = VoiceRole.Running)
+    internal static VoiceModel? For(string? languageTag, VoiceRole role = VoiceRole.Running)
     {
         var wanted = Normalise(languageTag);
         // Exact language and role; else the same language at its running voice;
